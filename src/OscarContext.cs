@@ -87,6 +87,7 @@ namespace CysaRio
 
         private static void LogCallback(IntPtr context, int level, string message)
         {
+            System.Diagnostics.Trace.WriteLine(message);
         }
 
         /// <summary>
@@ -97,6 +98,15 @@ namespace CysaRio
             var dvr = new OscarDvr(hostName, userName, password) { HttpPort = httpPort, HttpsPort=httpsPort };
             await dvr.StartConnectDvr(oscarContextHandle);            
             return dvr;
+        }
+
+        /// <summary>
+        /// Connects a recorder made by the caller, who can cancel the connect with
+        /// <see cref="OscarDvr.CancelConnectDvr"/> while it is pending.
+        /// </summary>
+        public Task StartConnectDvr(OscarDvr dvr)
+        {
+            return dvr.StartConnectDvr(oscarContextHandle);
         }
 
         /// <summary>

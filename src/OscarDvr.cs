@@ -249,18 +249,19 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// Returns a completed task without refreshing when not connected or when a refresh is
-        /// pending. A new source is still created each call, so a pending callback completes the
-        /// latest one.
+        /// Returns a completed task of its own without refreshing when not connected or when a
+        /// refresh is pending; the pending refresh keeps its source.
         /// </summary>
         public Task RefreshDvrInfo()
         {
-            refreshSource = new TaskCompletionSource<object>(this);
             if (IsConnected == false || refreshOpHandle != 0)
             {
-                refreshSource.SetResult(null);
-                return refreshSource.Task;
+                var ignored = new TaskCompletionSource<object>(this);
+                ignored.SetResult(null);
+                return ignored.Task;
             }
+
+            refreshSource = new TaskCompletionSource<object>(this);
 
             // A fresh GCHandle per call is used as the context here and is never freed.
             IntPtr context = (IntPtr)GCHandle.Alloc(this);
