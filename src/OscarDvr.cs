@@ -313,10 +313,8 @@ namespace CysaRio
             int result = ApiWrapper.oscarPanTilt(oscarDvrHandle, cameraId, pan, tilt, panTiltDelegate, context, ref panTiltOpHandle);
             if (result != 0)
                 panTiltTask.SetException(new ApiException(result, "ApiWrapper.oscarPanTilt failed"));
-
-            // Stored even after a synchronous failure, which blocks later calls until a callback
-            // clears it.
-            panTiltSource = panTiltTask;
+            else
+                panTiltSource = panTiltTask;
             return panTiltTask.Task;
         }
 
@@ -362,8 +360,8 @@ namespace CysaRio
             int result = ApiWrapper.oscarZoom(oscarDvrHandle, cameraId, zoom, zoomDelegate, context, ref zoomOpHandle);
             if (result != 0)
                 zoomTask.SetException(new ApiException(result, "ApiWrapper.oscarZoom failed"));
-
-            zoomSource = zoomTask;
+            else
+                zoomSource = zoomTask;
             return zoomTask.Task;
         }
 
@@ -429,18 +427,17 @@ namespace CysaRio
 
             OscarExportOptions exportOptions = new OscarExportOptions();
             exportOptions.includeAudio = includeAudio ? 1 : 0;
-            // The native flag is inverted: limitResolution true sends 0.
-            exportOptions.limitResolution = limitResolution ? 0 : 1;
+            exportOptions.limitResolution = limitResolution ? 1 : 0;
             exportOptions.quality = quality;
             
-            // Boxes the options struct, and the handle is not freed here. The native side receives
-            // the GCHandle pointer, not the struct's address.
-            IntPtr optionsHandle = (IntPtr)GCHandle.Alloc(exportOptions);
+            // The options are pinned for the native call, which reads them through their address.
+            GCHandle optionsHandle = GCHandle.Alloc(exportOptions, GCHandleType.Pinned);
             outputFile = new FileStream(fileName, FileMode.Create, FileAccess.Write);
             exportSource = new TaskCompletionSource<object>(this);
             IntPtr context = (IntPtr)gcOscarDvr;
-            int result = ApiWrapper.oscarStartExport(oscarDvrHandle, cameraId, streamType, startTime, duration, optionsHandle,
+            int result = ApiWrapper.oscarStartExport(oscarDvrHandle, cameraId, streamType, startTime, duration, optionsHandle.AddrOfPinnedObject(),
                                                      oscarExportCallback, context, ref exportHandle);
+            optionsHandle.Free();
             if (result != 0)
             {
                 exportSource.SetException(new ApiException(result, "ApiWrapper.oscarStartExport failed"));
@@ -463,12 +460,13 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// Called repeatedly with data chunks. Only a call with finished != 0 completes the task,
-        /// yet the export handle is cleared on the first call.
+        /// Called repeatedly with data chunks. Only a call with finished != 0 completes the task and
+        /// clears the export handle, or a failure.
         /// </summary>
         void OnExportDone(int result, int finished, IntPtr data, int size)
         {
-            exportHandle = 0;
+            if (result != 0 || finished != 0)
+                exportHandle = 0;
             if (result != 0)
             {
                 // On error the stream is dropped without being closed.
@@ -560,7 +558,8 @@ namespace CysaRio
 
         void OnExportImageDone(int result, int finished, IntPtr data, int size)
         {
-            exportImageHandle = 0;
+            if (result != 0 || finished != 0)
+                exportImageHandle = 0;
             if (result != 0)
             {
                 outputFile = null;
@@ -593,16 +592,19 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// Unlike refresh, an invalid state yields a faulted task.
+        /// Unlike refresh, an invalid state yields a faulted task of its own; a pending read keeps
+        /// its source.
         /// </summary>
         public Task<DateTime> GetSystemTime()
         {
-            systemTimeSource = new TaskCompletionSource<DateTime>(this);
             if (!IsConnected || systemTimeOpHandle != 0)
             {
-                systemTimeSource.SetException(new Exception("ApiWrapper.oscarGetSystemTime is not valid at this time."));
-                return systemTimeSource.Task;
+                var refused = new TaskCompletionSource<DateTime>(this);
+                refused.SetException(new Exception("ApiWrapper.oscarGetSystemTime is not valid at this time."));
+                return refused.Task;
             }
+
+            systemTimeSource = new TaskCompletionSource<DateTime>(this);
 
             IntPtr context = (IntPtr)GCHandle.Alloc(this);
 

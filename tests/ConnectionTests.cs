@@ -36,7 +36,7 @@ public class ConnectionTests : RecorderTest
         Assert.Equal(new[] { (OscarStreamType.Primary, "Main", "rtsp://localhost/cam/1/main"), (OscarStreamType.Secondary, "Sub", "rtsp://localhost/cam/1/sub") },
             door.Streams.Select(s => (s.Type, s.Name, s.RtspUrl)));
         Assert.Equal(new[] { "Main" }, cameras[1].Streams.Select(s => s.Name));
-        Assert.Contains(Log, line => line.Contains("connect"));
+        Assert.True(Logged("connect"));
     }
 
     [Fact]

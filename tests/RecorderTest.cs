@@ -56,6 +56,11 @@ public abstract class RecorderTest : IDisposable
         File.Delete(RecorderFile);
     }
 
+    protected bool Logged(string text)
+    {
+        lock (Log) return Log.Exists(line => line.Contains(text));
+    }
+
     protected Task<OscarDvr> Connect() => Soon(Context.StartConnectDvr("localhost", "admin", "secret"));
 
     /// <summary>Awaits a task that must complete within a few seconds.</summary>
