@@ -7,7 +7,7 @@ namespace CysaRio;
 /// for UTC times, the recorder's clock for recorder times), so a DateTime's ticks are taken as
 /// they are.
 /// </summary>
-internal static class DateTimeUtility
+public static class DateTimeUtility
 {
     static readonly long EpochTicks = new DateTime(1970, 1, 1).Ticks;
 
