@@ -27,14 +27,14 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// If the native destroy fails this throws, and the GCHandle below is then not freed.
+        /// If the native destroy fails this throws, after the GCHandle below is freed.
         /// </summary>
         protected override void OnDisposeManagedResources()
         {
             int result = ApiWrapper.oscarDestroyCloudSession(cloudSessionHandle);
+            cloudSessionGcHandle.Free();
             if (result != 0)
                 throw new ApiException(result, "ApiWrapper.oscarDestroyCloudSession failed");
-            cloudSessionGcHandle.Free();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using ApiDefs;
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace CysaRio
 {
@@ -21,6 +22,11 @@ namespace CysaRio
         /// Kept in a field so the delegate stays reachable while native code may call it.
         /// </summary>
         readonly OscarCallback onErrorDelegate = new OscarCallback(OnErrorCallback);
+        GCHandle gcHandleThis;
+        /// <summary>
+        /// The last error the native layer reported, which the next sendSample throws.
+        /// </summary>
+        int streamError;
 
         internal OscarAudioStreamer(uint oscarDvrHandle, string[] cameraIds) : this(oscarDvrHandle, cameraIds, defaultCodec, defaultSampleRate)
         {
@@ -29,24 +35,31 @@ namespace CysaRio
         internal OscarAudioStreamer(uint oscarDvrHandle, string[] cameraIds, OscarCodecType codecType, uint sampleRate)
         {
             // The GCHandle is the native callback context, so the error callback can find this
-            // instance. The handle is not stored or freed here.
-            var streamerHandle = GCHandle.Alloc(this);
+            // instance. Dispose frees it, or a failed creation.
+            gcHandleThis = GCHandle.Alloc(this);
             codec = codecType;
             this.sampleRate = (int)sampleRate;
             // Called with an empty cameraIds array, this passes a count of zero. A null array
             // throws before the native call.
             int result = ApiWrapper.oscarCreateAudioStreamer(oscarDvrHandle, cameraIds, (uint)cameraIds.Length, codecType, sampleRate,
-                onErrorDelegate, (IntPtr)streamerHandle, ref oscarStreamerHandle);
+                onErrorDelegate, (IntPtr)gcHandleThis, ref oscarStreamerHandle);
             if (result != 0)
+            {
+                gcHandleThis.Free();
                 throw new ApiException(result, "ApiWrapper.oscarCreateAudioStreamer Failed");
+            }
         }
 
         /// <summary>
         /// The timestamp goes through the shared Oscar timestamp conversion. The length sent is the
-        /// whole data array.
+        /// whole data array. An error that the native layer reported since the last call is thrown
+        /// instead of sending.
         /// </summary>
         public void sendSample(DateTime timestamp, byte[] data)
         {
+            int error = Interlocked.Exchange(ref streamError, 0);
+            if (error != 0)
+                throw new ApiException(error, "OscarAudioStreamer error");
             ulong osarTimestamp = DateTimeUtility.DateTimeToOscarTimestamp(timestamp);
             int result = ApiWrapper.oscarSendAudioSample(oscarStreamerHandle, osarTimestamp, data, (uint)data.Length);
             if (result != 0)
@@ -54,8 +67,8 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// Runs on whatever thread native code uses. An exception thrown from OnError is raised on
-        /// that thread, not in the caller of sendSample.
+        /// Runs on whatever thread native code uses, so OnError only keeps the error for the caller
+        /// of sendSample.
         /// </summary>
         private static void OnErrorCallback(IntPtr context, int result)
         {
@@ -69,7 +82,7 @@ namespace CysaRio
 
         void OnError(int result)
         {
-            throw new ApiException(result, "OscarAudioStreamer error");
+            streamError = result;
         }
 
         protected override void OnDisposeManagedResources()
@@ -77,6 +90,7 @@ namespace CysaRio
             int result = ApiWrapper.oscarDestroyAudioStreamer(oscarStreamerHandle);
             if (result != 0)
                 throw new ApiException(result, "ApiWrapper.oscarDestroyAudioStreamer Failed");
+            gcHandleThis.Free();
         }
     }
 }

@@ -35,11 +35,16 @@ namespace CysaRio
             ApiWrapper.oscarSetLogCallback(logDelegate, (IntPtr)this.gcHandleThis);
             // Log level 5 with an empty category name.
             ApiWrapper.oscarSetLogLevel(string.Empty, 5);
-            // On failure this throws, and the three GCHandles allocated above are never freed.
+            // On failure this frees the three GCHandles allocated above and throws.
             int result = ApiWrapper.oscarInitContext(ref oscarContextHandle);
 
             if (result != 0)
+            {
+                this.gcHandleThis.Free();
+                gcHandleContext.Free();
+                gcHandleLogCallBack.Free();
                 throw new System.Exception("ApiWrapper.oscarInitContext failed with code: " + result);
+            }
         }
 
         public OscarPlayer CreatePlayer()
@@ -79,6 +84,7 @@ namespace CysaRio
 
         protected override void OnDisposeManagedResources()
         {
+            cloudSession?.Dispose();
             ApiWrapper.oscarDestroyContext(oscarContextHandle);
             this.gcHandleThis.Free();
             gcHandleContext.Free();

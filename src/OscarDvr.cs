@@ -46,6 +46,7 @@ namespace CysaRio
         GCHandle gcOscarDvr;
 
         Stream outputFile;
+        Stream outputImageFile;
 
         public OscarDvr(string hostname, string username, string password)
         {
@@ -263,12 +264,15 @@ namespace CysaRio
 
             refreshSource = new TaskCompletionSource<object>(this);
 
-            // A fresh GCHandle per call is used as the context here and is never freed.
+            // A fresh GCHandle per call is used as the context here; the callback frees it.
             IntPtr context = (IntPtr)GCHandle.Alloc(this);
 
             int result = ApiWrapper.oscarRefreshDvrInfo(oscarDvrHandle, refreshDelegate, context, ref refreshOpHandle);
             if (result != 0)
+            {
+                GCHandle.FromIntPtr(context).Free();
                 refreshSource.SetException(new ApiException(result, "ApiWrapper.oscarRefreshDvrInfo failed"));
+            }
 
             return refreshSource.Task;
         }
@@ -277,6 +281,7 @@ namespace CysaRio
         {
             var handle = GCHandle.FromIntPtr(context);
             OscarDvr dvr = (OscarDvr)handle.Target;
+            handle.Free();
             if (dvr != null)
             {
                 dvr.OnRefreshDone(result);
@@ -312,7 +317,10 @@ namespace CysaRio
 
             int result = ApiWrapper.oscarPanTilt(oscarDvrHandle, cameraId, pan, tilt, panTiltDelegate, context, ref panTiltOpHandle);
             if (result != 0)
+            {
+                GCHandle.FromIntPtr(context).Free();
                 panTiltTask.SetException(new ApiException(result, "ApiWrapper.oscarPanTilt failed"));
+            }
             else
                 panTiltSource = panTiltTask;
             return panTiltTask.Task;
@@ -322,6 +330,7 @@ namespace CysaRio
         {
             var handle = GCHandle.FromIntPtr(context);
             OscarDvr dvr = (OscarDvr)handle.Target;
+            handle.Free();
             if (dvr != null)
             {
                 dvr.OnPanTiltDone(result);
@@ -359,7 +368,10 @@ namespace CysaRio
 
             int result = ApiWrapper.oscarZoom(oscarDvrHandle, cameraId, zoom, zoomDelegate, context, ref zoomOpHandle);
             if (result != 0)
+            {
+                GCHandle.FromIntPtr(context).Free();
                 zoomTask.SetException(new ApiException(result, "ApiWrapper.oscarZoom failed"));
+            }
             else
                 zoomSource = zoomTask;
             return zoomTask.Task;
@@ -369,6 +381,7 @@ namespace CysaRio
         {
             var handle = GCHandle.FromIntPtr(context);
             OscarDvr dvr = (OscarDvr)handle.Target;
+            handle.Free();
             if (dvr != null)
             {
                 dvr.OnZoomDone(result);
@@ -440,6 +453,8 @@ namespace CysaRio
             optionsHandle.Free();
             if (result != 0)
             {
+                outputFile.Close();
+                outputFile = null;
                 exportSource.SetException(new ApiException(result, "ApiWrapper.oscarStartExport failed"));
                 var task = exportSource.Task;
                 exportSource = null;
@@ -469,9 +484,9 @@ namespace CysaRio
                 exportHandle = 0;
             if (result != 0)
             {
-                // On error the stream is dropped without being closed.
+                Close(outputFile);
                 outputFile = null;
-                exportSource.SetException(new Exception("Export failed with code: " + result));
+                exportSource.TrySetException(new Exception("Export failed with code: " + result));
                 return;
             }
             try
@@ -491,18 +506,35 @@ namespace CysaRio
                         outputFile.Close();
                     }
                     outputFile = null;
-                    exportSource.SetResult(null);
+                    exportSource.TrySetResult(null);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Close(outputFile);
                 outputFile = null;
+                exportSource.TrySetException(e);
             }
         }
 
         /// <summary>
-        /// Faults the task with cancellation right away. A later callback may still try to complete
-        /// the same source.
+        /// Closes an export's file after a failure. Its unwritten data may fail to flush again, and
+        /// that failure is not reported a second time.
+        /// </summary>
+        static void Close(Stream file)
+        {
+            try
+            {
+                file?.Close();
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Faults the task with cancellation right away. A callback already under way leaves the
+        /// cancelled task as it is.
         /// </summary>
         public int CancelExport()
         {
@@ -518,7 +550,7 @@ namespace CysaRio
         }
 
         /// <summary>
-        /// Shares outputFile with clip export, so running both at once mixes their output.
+        /// Writes to a file of its own, so it may run beside a clip export.
         /// </summary>
         public Task StartExportImage(string cameraId, OscarStreamType streamType, ulong startTime, int width, int height, string fileName)
         {
@@ -529,7 +561,7 @@ namespace CysaRio
                 return failedTask.Task;
             }
 
-            outputFile = new FileStream(fileName, FileMode.Create, FileAccess.Write);
+            outputImageFile = new FileStream(fileName, FileMode.Create, FileAccess.Write);
             exportImageSource = new TaskCompletionSource<object>(this);
 
             IntPtr context = (IntPtr)gcOscarDvr;
@@ -537,6 +569,8 @@ namespace CysaRio
                                                      oscarExportImageCallback, context, ref exportImageHandle);
             if (result != 0)
             {
+                outputImageFile.Close();
+                outputImageFile = null;
                 exportImageSource.SetException(new ApiException(result, "ApiWrapper.oscarExportImage failed"));
                 var task = exportImageSource.Task;
                 exportImageSource = null;
@@ -562,32 +596,35 @@ namespace CysaRio
                 exportImageHandle = 0;
             if (result != 0)
             {
-                outputFile = null;
-                exportImageSource.SetException(new Exception("Image Export failed with code: " + result));
+                Close(outputImageFile);
+                outputImageFile = null;
+                exportImageSource.TrySetException(new Exception("Image Export failed with code: " + result));
                 return;
             }
             try
             {
-                if (size > 0 && outputFile != null)
+                if (size > 0 && outputImageFile != null)
                 {
                     var dataArray = new byte[size];
                     Marshal.Copy(data, dataArray, 0, size);
-                    outputFile.Write(dataArray, 0, size);
+                    outputImageFile.Write(dataArray, 0, size);
                 }
                 if (finished != 0)
                 {
-                    if (outputFile != null)
+                    if (outputImageFile != null)
                     {
-                        outputFile.Flush();
-                        outputFile.Close();
+                        outputImageFile.Flush();
+                        outputImageFile.Close();
                     }
-                    outputFile = null;
-                    exportImageSource.SetResult(null);
+                    outputImageFile = null;
+                    exportImageSource.TrySetResult(null);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                outputFile = null;
+                Close(outputImageFile);
+                outputImageFile = null;
+                exportImageSource.TrySetException(e);
             }
         }
 
@@ -610,7 +647,10 @@ namespace CysaRio
 
             int result = ApiWrapper.oscarGetSystemTime(oscarDvrHandle, systemTimeDelegate, context, ref systemTimeOpHandle);
             if (result != 0)
+            {
+                GCHandle.FromIntPtr(context).Free();
                 systemTimeSource.SetException(new ApiException(result, "ApiWrapper.oscarGetSystemTime failed"));
+            }
 
             return systemTimeSource.Task;
         }
@@ -619,6 +659,7 @@ namespace CysaRio
         {
             var handle = GCHandle.FromIntPtr(context);
             OscarDvr dvr = (OscarDvr)handle.Target;
+            handle.Free();
             if (dvr != null)
             {
                 dvr.OnSystemTimeDone(result, systemTime);

@@ -39,11 +39,12 @@ public class VideoStream : DisposableBase
         this.StreamType = streamType;
         
         // The handle is filled in by the native call. The GCHandle below is allocated before the
-        // return code is checked, so it exists even on the failure path.
+        // return code is checked, so the failure path frees it.
         int r = ApiWrapper.oscarCreateStream(oscarDvrHandle, cameraId, streamType, ref streamHandle);
         gcHandleStreamHandle = GCHandle.Alloc(streamHandle);
         if (r != 0)
         {
+            gcHandleStreamHandle.Free();
             throw new ApiException(r, "ApiWrapper.oscarCreateStream Failed");
         }
 
@@ -51,8 +52,8 @@ public class VideoStream : DisposableBase
         // native library holds only the function pointer, and a collected delegate would leave it
         // calling into freed code.
         videoStatusDelegate = OscarVideoStatusCallback;
-        // The GCHandle keeps this instance alive and supplies the context pointer that the native
-        // side passes back.
+        // The GCHandle keeps this instance alive until it is disposed and supplies the context
+        // pointer that the native side passes back.
         gcHandleThis = GCHandle.Alloc(this);
         // The return code of this registration is not checked, so a failed registration goes
         // unreported.
@@ -253,13 +254,14 @@ public class VideoStream : DisposableBase
     protected override void OnDisposeManagedResources()
     {
         // Zeroing the handle makes a repeated dispose a no-op, so the stream is destroyed and its
-        // GCHandle freed only once.
+        // GCHandles freed only once.
         if (this.streamHandle != 0)
         {
             // The destroy result is not checked, so the handle is always cleared afterwards.
             ApiWrapper.oscarDestroyStream(streamHandle);
             streamHandle = 0;
             gcHandleStreamHandle.Free();
+            gcHandleThis.Free();
         }
     }
 }

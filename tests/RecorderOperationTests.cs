@@ -49,6 +49,7 @@ public class RecorderOperationTests : RecorderTest
             $"record {Start}", $"record {Start + 1000}", $"record {Start + 2000}",
         }, File.ReadAllLines(output));
         await Assert.ThrowsAsync<ApiException>(() => dvr.StartExport("1", OscarStreamType.Primary, Start, 0, false, false, 50, output));
+        await Assert.ThrowsAsync<IOException>(() => Soon(dvr.StartExport("1", OscarStreamType.Primary, Start, 1000, false, false, 50, "/dev/full")));
     }
 
     [Fact]
@@ -69,12 +70,17 @@ public class RecorderOperationTests : RecorderTest
     public async Task ExportsAnImage()
     {
         using var dvr = await Connect();
+        string clip = Path.GetTempFileName();
+        var export = dvr.StartExport("1", OscarStreamType.Primary, Start, 2000, false, false, 50, clip);
 
         await Soon(dvr.StartExportImage("1", OscarStreamType.Primary, Start, 200, 150, output));
+        await Soon(export);
+        Assert.Equal(3, File.ReadAllLines(clip).Length);
         var image = File.ReadAllBytes(output);
         Assert.Equal("P6\n200 150\n255\n".Length + 200 * 150 * 3, image.Length);
         Assert.StartsWith("P6\n200 150\n255\n", System.Text.Encoding.ASCII.GetString(image, 0, 20));
         await Assert.ThrowsAsync<ApiException>(() => dvr.StartExportImage("1", OscarStreamType.Primary, Start, 0, 150, output));
+        await Assert.ThrowsAsync<IOException>(() => Soon(dvr.StartExportImage("1", OscarStreamType.Primary, Start, 200, 150, "/dev/full")));
     }
 
     [Fact]
@@ -119,6 +125,40 @@ public class RecorderOperationTests : RecorderTest
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, heard.data);
         Assert.True(Logged("audio to camera 1: 4 bytes"));
         GC.KeepAlive(listen);
+    }
+
+    [Fact]
+    public void DisposedRecordersStreamsAndStreamersAreReleased()
+    {
+        WeakReference[] used = null;
+        var user = new Thread(() => used = UseAndDispose());
+        user.Start();
+        Assert.True(user.Join(10000));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.Equal(new[] { false, false, false }, used.Select(reference => reference.IsAlive));
+    }
+
+    /// <summary>
+    /// Works a recorder on a context of its own, whose loop has stopped when this returns, so that
+    /// no thread's stack still holds what it used.
+    /// </summary>
+    static WeakReference[] UseAndDispose()
+    {
+        using var context = new OscarContext();
+        var loop = new Thread(context.Run);
+        loop.Start();
+        using var dvr = context.StartConnectDvr("localhost", "admin", "secret").Result;
+        dvr.RefreshDvrInfo().Wait();
+        dvr.PanTilt("1", 1, 1).Wait();
+        dvr.Zoom("1", 1).Wait();
+        dvr.GetSystemTime().Wait();
+        using var stream = dvr.CreateStream("1", OscarStreamType.Primary);
+        using var streamer = dvr.CreateAudioStreamer(new[] { "1" });
+        context.Stop();
+        loop.Join();
+        return new[] { new WeakReference(dvr), new WeakReference(stream), new WeakReference(streamer) };
     }
 
     [Fact]
