@@ -60,8 +60,8 @@ namespace CysaRio
             int error = Interlocked.Exchange(ref streamError, 0);
             if (error != 0)
                 throw new ApiException(error, "OscarAudioStreamer error");
-            ulong osarTimestamp = DateTimeUtility.DateTimeToOscarTimestamp(timestamp);
-            int result = ApiWrapper.oscarSendAudioSample(oscarStreamerHandle, osarTimestamp, data, (uint)data.Length);
+            ulong oscarTimestamp = DateTimeUtility.DateTimeToOscarTimestamp(timestamp);
+            int result = ApiWrapper.oscarSendAudioSample(oscarStreamerHandle, oscarTimestamp, data, (uint)data.Length);
             if (result != 0)
                 throw new ApiException(result, "ApiWrapper.oscarSendAudioSample Failed");
         }
