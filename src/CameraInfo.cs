@@ -45,8 +45,6 @@ namespace CysaRio
                 // starts at base + 200.
                 cameraInfoParam.streamInfo = IntPtr.Add(cameraInfoParam.streamInfo, Marshal.SizeOf(typeof(StreamInfo)));
             }
-
-            Id = cameraInfoParam.id;
         }
 
         private readonly List<StreamDefinitions> streams = new List<StreamDefinitions>();

@@ -1,4 +1,3 @@
-using CysaRio;
 using System.Runtime.InteropServices;
 using ApiDefs;
 using System;

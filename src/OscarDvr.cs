@@ -205,7 +205,7 @@ namespace CysaRio
 
             IsConnected = true;
             this.oscarDvrHandle = dvrHandle;
-            startConnectSource.SetResult((object)result);
+            startConnectSource.SetResult(result);
             startConnectSource = null;
         }
 

@@ -68,7 +68,7 @@ public class RenderPane : DisposableBase
     /// Converts edge coordinates to origin plus size. For example, left 10, top 20, right 110,
     /// bottom 80 gives Rect(10, 20, 100, 60).
     /// </summary>
-    public Rect PaneRect => new((double)paneRect.left, (double)paneRect.top, (double)(paneRect.right-paneRect.left), (double)(paneRect.bottom-paneRect.top));
+    public Rect PaneRect => new(paneRect.left, paneRect.top, paneRect.right-paneRect.left, paneRect.bottom-paneRect.top);
     
     #endregion
     

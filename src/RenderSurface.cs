@@ -76,8 +76,7 @@ public class RenderSurface : DisposableBase
     {
         // The new pane is not tracked by the surface, so the caller owns it and is responsible for
         // disposing it.
-        RenderPane renderPane = new RenderPane(renderSurfaceHandle);
-        return renderPane;
+        return new RenderPane(renderSurfaceHandle);
     }
     
     /// <summary>
