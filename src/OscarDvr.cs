@@ -406,8 +406,8 @@ namespace CysaRio
         /// <summary>
         /// Starts a video stream from an Oscar DVR.
         /// </summary>
-        /// <param name="cameraId"></param> the camera identifier
-        /// <param name="streamType"></param> the type of stream to play
+        /// <param name="cameraId">the camera identifier</param>
+        /// <param name="streamType">the type of stream to play</param>
         /// <returns>A video stream object</returns>
         public VideoStream CreateStream(string cameraId, OscarStreamType streamType)
         {
@@ -417,7 +417,7 @@ namespace CysaRio
         /// <summary>
         /// Creates a stream that can be used to send audio to cameras on the DVR
         /// </summary>
-        /// <param name="cameraIds"></param>  Ids of the cameras to forward the audio to
+        /// <param name="cameraIds">Ids of the cameras to forward the audio to</param>
         /// <returns>Object that you can call sendSample(timestamp, data) on</returns>
         public OscarAudioStreamer CreateAudioStreamer(string[] cameraIds)
         {

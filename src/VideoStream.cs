@@ -13,6 +13,7 @@ public class VideoStream : DisposableBase
     /// Recorded before the native call, so it is set even when creation then throws.
     /// </summary>
     public ApiDefs.OscarStreamType StreamType { get; private set; }
+    #endregion
 
     #region private members
     /// <summary>
@@ -25,7 +26,6 @@ public class VideoStream : DisposableBase
     private bool userRendering;
     private readonly ApiDefs.OscarVideoStatusCallback videoStatusDelegate;
     private GCHandle gcHandleThis;
-    #endregion
     #endregion
     /// <summary>
     /// Initializes a new instance of the VideoStream class.
