@@ -76,6 +76,7 @@ public class RecorderOperationTests : RecorderTest
         await Soon(dvr.StartExportImage("1", OscarStreamType.Primary, Start, 200, 150, output));
         await Soon(export);
         Assert.Equal(3, File.ReadAllLines(clip).Length);
+        File.Delete(clip);
         var image = File.ReadAllBytes(output);
         Assert.Equal("P6\n200 150\n255\n".Length + 200 * 150 * 3, image.Length);
         Assert.StartsWith("P6\n200 150\n255\n", System.Text.Encoding.ASCII.GetString(image, 0, 20));
